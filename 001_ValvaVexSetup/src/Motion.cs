@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Shapes;
 using System.Windows.Threading;
 
 namespace ValvaVexSetup;
@@ -78,6 +79,25 @@ internal static class Motion
         // The transform is still set, so the element carries a rotation even with animation off.
         if (!Enabled) return;
         r.BeginAnimation(RotateTransform.AngleProperty, Loop(0, 360, 1.0));
+    }
+
+    /// <summary>
+    /// An endless light band across the progress fill, every 1.6s: a moving gradient in a relative
+    /// transform. At -0.3 the band, 0 to 0.30 of the brush, sits just left of the fill, so with
+    /// animation off nothing shows.
+    /// </summary>
+    public static void FillShine(Shape sweep)
+    {
+        var run = new TranslateTransform(-0.3, 0);
+        sweep.Fill = new LinearGradientBrush(new GradientStopCollection
+        {
+            new GradientStop(Color.FromArgb(0, 255, 255, 255), 0),
+            new GradientStop(Color.FromArgb(102, 255, 255, 255), 0.15),
+            new GradientStop(Color.FromArgb(0, 255, 255, 255), 0.30),
+            new GradientStop(Color.FromArgb(0, 255, 255, 255), 1),
+        }, 0) { RelativeTransform = run };
+        if (!Enabled) return;
+        run.BeginAnimation(TranslateTransform.XProperty, Loop(-0.3, 1, 1.6));
     }
 
     /// <summary>A ring's repeating expand-and-fade: out over 1.56s, held until

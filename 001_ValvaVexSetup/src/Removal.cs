@@ -32,9 +32,9 @@ internal static class Removal
         {
             Shortcut.RemoveIfOurs(Places.StartLink, target);
             Shortcut.RemoveIfOurs(Places.DesktopLink, target);
-            // The exe goes after the shortcuts, so a failure here leaves no link pointing at a
-            // file that is gone.
-            Files.Delete(target);
+            // The program's files go after the shortcuts, so a failure here leaves no link pointing
+            // at a file that is gone.
+            foreach (string file in Payload.FilesIn(dir)) Files.Delete(file);
             // When this exe lives there, the jobs below run the copy instead.
             if (!PathUtil.Same(Places.SelfExe, Install.CopyIn(dir)))
             {
