@@ -196,9 +196,6 @@ public static class Stats
     static volatile bool sending;                                   // чтобы два опроса не стали слать одно и то же дважды
     static DateTime lastSent = DateTime.MinValue;
 
-    const string Scheme = "https://";
-    const string Host = "stats.example";
-
     public static async Task Send()
     {
         var st = Settings.Current;
@@ -225,7 +222,7 @@ public static class Stats
             string body = Body(who, snap);
 
             using var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
-            using var r = await Site.Http.PostAsync(Scheme + Host + "/api/app/report", content);
+            using var r = await Site.Http.PostAsync(st.Site.TrimEnd('/') + "/api/app/report", content);
             // The counters stay in p, and the copy is dropped.
             if (!r.IsSuccessStatusCode) return;   // не ушло — попробует в другой раз, отправленное не теряем
             lock (Gate)
