@@ -41,7 +41,7 @@ class Screens
         Ui.CssBaselines(Root);
 
         var page = El<Hyperlink>("PageLink");
-        page.NavigateUri = new System.Uri("https://product.example/app");
+        page.NavigateUri = new System.Uri(Brand.PageUrl);
         SiteLinks.Add(page);
         // This runs after Meta, so the site link added there also gets the tooltip and the hover
         // underline.
@@ -70,8 +70,8 @@ class Screens
     private void Meta(TextBlock tb)
     {
         tb.Inlines.Clear();
-        tb.Inlines.Add(new Run("v1.0.5  ·  by Example Dev  ·  "));
-        var site = new Hyperlink(new Run("product.example")) { NavigateUri = new System.Uri("https://product.example") };
+        tb.Inlines.Add(new Run("v" + Brand.Version + "  ·  by " + Brand.Publisher + "  ·  "));
+        var site = new Hyperlink(new Run(new System.Uri(Brand.SiteUrl).Host)) { NavigateUri = new System.Uri(Brand.SiteUrl) };
         site.Foreground = Ui.Brush("#35B8B4");
         site.TextDecorations = null;
         site.Cursor = Cursors.Hand;
