@@ -139,9 +139,9 @@ public static class App
         if (install && Installable(m, s)) { Installer.Start(s); Shell.Render(); }
     }
 
-    /// Есть ли у страницы работы кнопка «Установить» или «Обновить»: игра найдена, задачи нет.
+    /// Есть ли у страницы работы кнопка «Установить» или «Обновить»: игра найдена, задачи в работе нет.
     internal static bool Installable(Model m, WorkState s) =>
-        !Installer.Jobs.ContainsKey(s.Work.Slug) && m.Found.ContainsKey(s.Work.Game) && s.St is Ui.St.None or Ui.St.Upd;
+        !(Installer.Jobs.TryGetValue(s.Work.Slug, out var j) && j.Busy) && m.Found.ContainsKey(s.Work.Game) && s.St is Ui.St.None or Ui.St.Upd;
 
     // ---------- каталог ----------
 
@@ -205,7 +205,7 @@ public static class App
         if (m == null || !m.States.TryGetValue(w.Slug, out var s)) return;
         m.Found.TryGetValue(w.Game, out var fg);
         s.Installed = installed;
-        s.St = Model.StateFor(w, installed, fg);
+        s.St = Model.StateFor(s.Work, installed, fg);
         Shell.Render();
         TrayIcon?.Set(m.AllUpdates, news);
     });

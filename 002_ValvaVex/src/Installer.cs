@@ -87,7 +87,7 @@ public static class Installer
     {
         // A job still in progress for the same slug is returned as is, so repeated clicks never
         // start a second download; a finished or failed job is replaced.
-        if (Jobs.TryGetValue(s.Work.Slug, out var old) && old.Step != Step.Done && old.Error.Length == 0) return old;
+        if (Jobs.TryGetValue(s.Work.Slug, out var old) && old.Busy) return old;
         // Update is true whenever something is installed. Back marks an explicitly chosen version:
         // that relaxes the hash check in Run and stops a newer detected version from counting as
         // success.
@@ -319,9 +319,8 @@ public static class Installer
         App.Shell.M.Found.TryGetValue(s.Work.Game, out var fg);
         // now is null when the game folder is unknown or Detect finds no install.
         var now = fg == null ? null : await Task.Run(() => Detect.Of(s.Work, fg));
-        // A detected install that reports no version of its own is recorded with the version just
-        // run, so later detections can report it.
-        if (now != null && now.Version.Length == 0 && fg != null && !j.Removing) Mark(s.Work, j.Version, fg.Folder);
+        // A detected install is recorded with the version just run, so later detections report it.
+        if (now != null && fg != null && !j.Removing) Mark(s.Work, j.Version, fg.Folder);
         // When nothing is detected afterwards, any such record is cleared.
         if (now == null && fg != null) Unmark(s.Work);
 
@@ -330,11 +329,11 @@ public static class Installer
         var installed = fg == null ? null : await Task.Run(() => Detect.Of(s.Work, fg));
         App.Redetect(s.Work, installed);
 
-        // Success means the mod is installed with no version of its own, with exactly the
-        // requested version or, except on a step back, with a newer one. Requesting 2.0 and
-        // detecting 2.1 counts as success.
-        var ok = now != null && (now.Version.Length == 0 || now.Version == j.Version
-            || (!j.Back && Detect.Compare(now.Version, j.Version) > 0));
+        // Success is judged on the detection after that record: the mod is installed with no
+        // version, with exactly the requested version or, except on a step back, with a newer one.
+        // Requesting 2.0 and detecting 2.1 counts as success.
+        var ok = installed != null && (installed.Version.Length == 0 || installed.Version == j.Version
+            || (!j.Back && Detect.Compare(installed.Version, j.Version) > 0));
 
         // A removal, or an update that leaves nothing detected, ends by dropping the job; the
         // uninstall stat is recorded only when the game folder was known and the mod is gone.
@@ -359,7 +358,7 @@ public static class Installer
         j.Tell();
     }
 
-    /// When the mod reports no version of its own, the installed one is recorded here.
+    /// The version just run is recorded here; Detect reports it.
     private static void Mark(WorkInfo w, string version, string gameDir)
     {
         try

@@ -30,4 +30,6 @@ public sealed class Job
     /// Changed runs on the calling thread, so subscribers must marshal to the UI themselves.
     /// </summary>
     public void Tell() => Changed?.Invoke();
+    /// В работе: не закончена и без ошибки; законченную или сорванную Installer.Start заменяет.
+    public bool Busy => Step != Step.Done && Error.Length == 0;
 }

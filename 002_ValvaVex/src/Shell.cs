@@ -228,7 +228,7 @@ public sealed class Shell
                          Ui.T(s.Line, 13, s.St == Ui.St.Upd ? Ui.Bright : Ui.Muted) },
         };
         Button more = null;
-        if (s.Installed != null && job == null)
+        if (s.Installed != null && job?.Busy != true)
         {
             more = Ui.IconBtn("more", 32, 16, null);
             more.VerticalAlignment = VerticalAlignment.Top;
@@ -240,7 +240,7 @@ public sealed class Shell
             Put("nogame", Ui.Banner(false,
                 Ui.P("Игра" + (game.Length > 0 ? " «" + game + "»" : "") + " не найдена на этом компьютере. Если она стоит не в Steam, укажите её папку.", 13, Ui.B("#E9D7B4"), 1.45, 0),
                 Ui.Btn("Указать папку игры", false, Ui.Size.Sm, () => Folders.Add(this))));
-        // Пока у работы есть задача, вместо кнопки — её карточка; Reveal раскрывает и сворачивает её.
+        // Задача показана карточкой, пока она есть; кнопки нет, пока задача в работе. Reveal раскрывает и сворачивает карточку.
         Put("job", job != null ? new ProgressCard(this, job).Root : null);
         Put("act", App.Installable(M, s)
             ? Gap(Ui.Btn(s.St == Ui.St.None ? "Установить" : "Обновить", true, Ui.Size.Md, () => { Installer.Start(s); Render(); }), 18)

@@ -82,4 +82,21 @@ public class AppTests
             st.Save();
         }
     }
+
+    [Fact]
+    public void OnlyAJobInProgressHidesTheInstallButton()
+    {
+        var w = new WorkInfo { Slug = "w-job", Game = "g", Version = "1.0" };
+        var s = new WorkState { Work = w };
+        var m = new Model { Found = { ["g"] = new FoundGame() } };
+        try
+        {
+            Installer.Jobs[w.Slug] = new Job { State = s, Step = Step.Verify };
+            Assert.False(App.Installable(m, s));
+            // a failed job stays on the page with its card, and the work can be started again
+            Installer.Jobs[w.Slug].Error = "В архиве нет установщика.";
+            Assert.True(App.Installable(m, s));
+        }
+        finally { Installer.Forget(w); }
+    }
 }
