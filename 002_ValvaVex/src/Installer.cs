@@ -325,7 +325,7 @@ public static class Installer
         if (now == null && fg != null) Unmark(s.Work);
 
         // Read again AFTER the bookkeeping — Mark writes this key, and the UI state
-        // must not keep the pre-install no-version copy.
+        // must not keep the pre-install copy.
         var installed = fg == null ? null : await Task.Run(() => Detect.Of(s.Work, fg));
         App.Redetect(s.Work, installed);
 
