@@ -25,7 +25,7 @@ $names = "ValvaVex.dll", "ValvaVex.runtimeconfig.json", "ValvaVex.exe"
 $sums = @($names | ForEach-Object { (Get-FileHash "$publish/app/$_" -Algorithm SHA256).Hash.ToLowerInvariant() })
 $payload = Get-Content $payloadSrc -Raw
 $lines = ($sums | ForEach-Object { "        `"$_`"" }) -join ",`n"
-$payload = [regex]::Replace($payload, '(?s)(Sums =\s*\[\n).*?(\n\s*\];)', { param($m) $m.Groups[1].Value + $lines + $m.Groups[2].Value })
+$payload = [regex]::Replace($payload, '(?s)(Sums =\s*\[\r?\n).*?(\r?\n\s*\];)', { param($m) $m.Groups[1].Value + $lines + $m.Groups[2].Value })
 Set-Content $payloadSrc $payload -NoNewline
 foreach ($pair in @(("AppDllSha256", $sums[0]), ("AppConfigSha256", $sums[1]), ("AppSha256", $sums[2]))) {
     $brand = [regex]::Replace($brand, "($($pair[0]) = "")[0-9a-fA-F]*("")", { param($m) $m.Groups[1].Value + $pair[1] + $m.Groups[2].Value })

@@ -326,7 +326,7 @@ namespace ValvaVexSetup
             Motion.After(1.0, () => { if (launchPending) { launchPending = false; Launch(); } });
         }
 
-        void Launch(bool tray = false, string link = null) => LaunchApp(dir, tray, link);
+        void Launch(bool tray = false, string link = null) => LaunchApp(dir, tray, link ?? afterLink);
 
         /// <summary>
         /// Запустить установленный ValvaVex. afterLink, если задан, идёт
