@@ -131,8 +131,9 @@ internal static class Removal
             if (string.IsNullOrWhiteSpace(custom)) { custom = null; return dirs; }
             // Made absolute so the prefix test below compares like with like.
             custom = Path.GetFullPath(custom);
-            // A folder inside the data folder goes with the data folder itself.
-            if (custom.StartsWith(Places.DataDir, StringComparison.OrdinalIgnoreCase)) { custom = null; return dirs; }
+            // A folder inside the data folder goes with the data folder itself; a sibling whose name
+            // only begins the same does not.
+            if ((custom + Path.DirectorySeparatorChar).StartsWith(Places.DataDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) { custom = null; return dirs; }
             string catalog = Path.Combine(Places.DataDir, "cache", "catalog.json");
             if (!File.Exists(catalog)) return dirs;
             using var cat = JsonDocument.Parse(File.ReadAllText(catalog));
