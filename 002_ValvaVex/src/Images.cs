@@ -314,8 +314,7 @@ public static class Images
             if (!File.Exists(file))
             {
                 var bytes = await Site.Http.GetByteArrayAsync(url);
-                var tmp = file + ".new";
-                if (File.Exists(tmp)) File.Delete(tmp);
+                var tmp = file + "." + Guid.NewGuid().ToString("N") + ".new";
                 File.WriteAllBytes(tmp, bytes);
                 File.Move(tmp, file, true);
             }

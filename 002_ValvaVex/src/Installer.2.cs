@@ -36,14 +36,14 @@ public static class Installer
         return Kept(s.Work).FirstOrDefault(v => Detect.Compare(v, s.Installed.Version) < 0);
     }
 
-    public static Job Start(WorkState s, string? version = null)
+    public static Job Start(WorkState s, string? version = null, bool removing = false)
     {
         // A job still running, error-free and not Done is returned as is, so a second click never
         // starts a parallel download. A failed or finished job is replaced.
         if (Jobs.TryGetValue(s.Work.Slug, out var live) && live.Step != Step.Done && live.Error.Length == 0) return live;
         // Back marks an explicit version request (rollback or removal); RunSetup uses it to refuse
         // a newer detected version as success.
-        var j = new Job { State = s, Version = version ?? s.Work.Version, Update = s.Installed is not null, Back = version is not null };
+        var j = new Job { State = s, Version = version ?? s.Work.Version, Update = s.Installed is not null, Back = version is not null, Removing = removing };
         Jobs[s.Work.Slug] = j;
         _ = Run(j);
         return j;
@@ -186,26 +186,25 @@ public static class Installer
     static async Task RunSetup(Job j, string setup)
     {
         var s = j.State;
-        var psi = new ProcessStartInfo(setup) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(setup) };
-        var p = Process.Start(psi);
+        var psi = new ProcessStartInfo(setup) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(setup), Arguments = j.Removing ? "/uninstall" : "" };
+        using var p = Process.Start(psi);
         j.Setup = p; j.Tell();
         if (p is not null) await p.WaitForExitAsync();
         j.Setup = null;
         // Without the game in Found, no detection happens and now stays null.
         App.Shell.M.Found.TryGetValue(s.Work.Game, out var gInCat);
         var now = gInCat is null ? null : await Task.Run(() => Detect.Of(s.Work, gInCat));
-        // An empty detected version means the mod is present but reports none, so the version is
-        // recorded in the registry for later reads.
-        if (now is not null && now.Version.Length == 0 && gInCat is not null && !j.Removing) Mark(s.Work, j.Version, gInCat.Folder);
+        // A detected mod is recorded with the version just run, so later reads report it.
+        if (now is not null && gInCat is not null && !j.Removing) Mark(s.Work, j.Version, gInCat.Folder);
         // Nothing detected after the installer means it removed the mod, so the registry record
         // goes too.
         if (now is null && gInCat is not null) Unmark(s.Work);
         // Detected again after Mark/Unmark so Redetect sees the updated registry state.
         var fg = gInCat is null ? null : await Task.Run(() => Detect.Of(s.Work, gInCat));
         App.Redetect(s.Work, fg);
-        // A newer detected version also counts, unless this was a rollback.
-        bool reached = now is not null && (now.Version.Length == 0 || now.Version == j.Version ||
-                                           (!j.Back && Detect.Compare(now.Version, j.Version) > 0));
+        // Judged on the detection after Mark; a newer detected version also counts, unless this was a rollback.
+        bool reached = fg is not null && (fg.Version.Length == 0 || fg.Version == j.Version ||
+                                          (!j.Back && Detect.Compare(fg.Version, j.Version) > 0));
         // Removal, or an update whose mod vanished, leaves no job behind.
         if (j.Removing || (now is null && j.Update)) Jobs.Remove(s.Work.Slug);
         else if (reached)
@@ -274,7 +273,7 @@ public static class Installer
         // With no kept copy of the installed version, version is null and Start uses the catalog
         // version.
         var back = s.Installed is not null && Kept(s.Work).Contains(s.Installed.Version) ? s.Installed.Version : null;
-        Start(s, back!).Removing = true;
+        Start(s, back, removing: true);
     }
 
     public static long DownloadsSize()

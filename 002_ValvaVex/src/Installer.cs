@@ -303,7 +303,7 @@ public static class Installer
         // Process.Start may return null with shell execution; the wait is then skipped and
         // detection runs at once. Removal passes the uninstall flag, and the setup decides what it
         // means.
-        var p = Process.Start(new ProcessStartInfo(setup)
+        using var p = Process.Start(new ProcessStartInfo(setup)
         {
             UseShellExecute = true,
             WorkingDirectory = Path.GetDirectoryName(setup),

@@ -33,6 +33,8 @@ public sealed class ProgressCard
     readonly Grid track;
     readonly StackPanel steps;
     readonly Grid foot;
+    /// <summary>The current step's spinning ring, stopped when the step list is rebuilt or the card leaves.</summary>
+    RotateTransform spin;
     /// <summary>
     /// Starts outside the enum's defined values so the first Update always builds the step list and
     /// footer.
@@ -98,12 +100,13 @@ public sealed class ProgressCard
         Root.Margin = new Thickness(0, 14, 0, 0);
 
         job.Changed += OnChanged;
-        // Unsubscribes from the job and stops the endless sweep once the card leaves the tree, so
-        // the job does not keep a dead card alive.
+        // Unsubscribes from the job and stops the endless sweep and spinner once the card leaves the
+        // tree, so the job does not keep a dead card alive.
         Root.Unloaded += (_, _) =>
         {
             job.Changed -= OnChanged;
             run.BeginAnimation(TranslateTransform.XProperty, null);
+            spin?.BeginAnimation(RotateTransform.AngleProperty, null);
         };
         Update();
     }
@@ -197,6 +200,7 @@ public sealed class ProgressCard
     /// </summary>
     void BuildSteps()
     {
+        spin?.BeginAnimation(RotateTransform.AngleProperty, null);
         steps.Children.Clear();
         var names = new[] { "Загрузка архива", "Сверка файла", "Установщик открыт — завершите установку в его окне", "Готово" };
         for (int i = 0; i < names.Length; i++)
@@ -239,7 +243,7 @@ public sealed class ProgressCard
                 }, 90);
                 mark.Children.Add(arc);
                 if (Ui.Motion)
-                    ((RotateTransform)arc.RenderTransform).BeginAnimation(RotateTransform.AngleProperty,
+                    (spin = (RotateTransform)arc.RenderTransform).BeginAnimation(RotateTransform.AngleProperty,
                         new DoubleAnimation(0, 360, TimeSpan.FromSeconds(1)) { RepeatBehavior = RepeatBehavior.Forever });
             }
             else
