@@ -314,9 +314,11 @@ public static class Images
             if (!File.Exists(file))
             {
                 var bytes = await Site.Http.GetByteArrayAsync(url);
+                // Each fetch writes its own temporary file, and a failed write or move leaves none
+                // behind.
                 var tmp = file + "." + Guid.NewGuid().ToString("N") + ".new";
-                File.WriteAllBytes(tmp, bytes);
-                File.Move(tmp, file, true);
+                try { File.WriteAllBytes(tmp, bytes); File.Move(tmp, file, true); }
+                finally { File.Delete(tmp); }
             }
             try
             {
