@@ -293,10 +293,11 @@ public static class Images
             {
                 var bytes = await Site.Http.GetByteArrayAsync(url);
                 // Writing to a uniquely named temporary file and then moving it means readers
-                // never see a partial file, even with parallel downloads.
+                // never see a partial file, even with parallel downloads; a failed write or move
+                // leaves none behind.
                 var tmp = file + "." + Guid.NewGuid().ToString("N") + ".new";
-                File.WriteAllBytes(tmp, bytes);
-                File.Move(tmp, file, true);
+                try { File.WriteAllBytes(tmp, bytes); File.Move(tmp, file, true); }
+                finally { File.Delete(tmp); }
             }
             return file;
         }
