@@ -40,7 +40,7 @@ public static class Installer
     {
         // A job still running, error-free and not Done is returned as is, so a second click never
         // starts a parallel download. A failed or finished job is replaced.
-        if (Jobs.TryGetValue(s.Work.Slug, out var live) && live.Step != Step.Done && live.Error.Length == 0) return live;
+        if (Jobs.TryGetValue(s.Work.Slug, out var live) && live.Busy) return live;
         // Back marks an explicit version request (rollback or removal); RunSetup uses it to refuse
         // a newer detected version as success.
         var j = new Job { State = s, Version = version ?? s.Work.Version, Update = s.Installed is not null, Back = version is not null, Removing = removing };
