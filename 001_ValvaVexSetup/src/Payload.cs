@@ -56,18 +56,12 @@ internal static class Payload
     {
         // суммы не вписаны — сборка собрана мимо скрипта выпуска
         if (Sums.Any(x => x.Length == 0))
-            throw new PlayerFacingException(
-                "Это сборка для проверки: в неё не вписана сумма программы.",
-                "Выпуск собирается командой tools\\build.ps1.");
+            throw new PlayerFacingException(Texts.DevTitle, Texts.DevAction);
         // Present only checks that the files exist; Matches then reads their content.
         if (!Present)
-            throw new PlayerFacingException(
-                "Рядом с установщиком нет папки ValvaVex_files с программой.",
-                "Распакуйте архив целиком (правой кнопкой по архиву → «Извлечь всё…») и запустите установщик из распакованной папки.");
+            throw new PlayerFacingException(Texts.NoFilesTitle, Texts.NoFilesAction);
         if (!Matches(Dir))
-            throw new PlayerFacingException(
-                "Программа в папке ValvaVex_files не та, с которой собран установщик.",
-                "Она изменена или скачана не до конца — скачайте архив заново со страницы setup-page.example/app и распакуйте его целиком.");
+            throw new PlayerFacingException(Texts.DamagedTitle, Texts.DamagedAction);
     }
 
     /// <summary>

@@ -207,15 +207,14 @@ namespace ValvaVexSetup
         internal static void ShowFresh(Screens ui, string dir)
         {
             ui.HideMessage();
-            ui.SetFolder(dir, "Ставится для вашей учётной записи, без прав администратора", true);
+            ui.SetFolder(dir, Texts.FreshStatus, true);
             ui.El<UIElement>("Options").Visibility = Visibility.Visible;
             ui.El<TextBlock>("LaunchTitle").Text = "Запустить после установки";
             // Installing is enabled only if the payload folder sits next to the setup; a fresh
             // install has no secondary button.
             ui.SetButtons("Установить", Payload.Present, null);
             if (!Payload.Present)
-                ui.ShowMessage(true, "Рядом с установщиком нет папки ValvaVex_files с программой.",
-                    "Распакуйте архив целиком (правой кнопкой по архиву → «Извлечь всё…») и запустите установщик из распакованной папки.");
+                ui.ShowMessage(true, Texts.NoFilesTitle, Texts.NoFilesAction);
         }
 
         internal static void ShowInstalled(Screens ui, string dir, string version, bool desktop)
@@ -229,20 +228,18 @@ namespace ValvaVexSetup
             ui.DesktopOpt.IsChecked = desktop;
             ui.SetButtons("Обновить", Payload.Present, "Удалить ValvaVex");
             if (!Payload.Present)
-                ui.ShowMessage(true, "Рядом с установщиком нет папки ValvaVex_files с программой.",
-                    "Распакуйте архив целиком (правой кнопкой по архиву → «Извлечь всё…») и запустите установщик из распакованной папки.");
+                ui.ShowMessage(true, Texts.NoFilesTitle, Texts.NoFilesAction);
         }
 
         internal static void ShowRemove(Screens ui, string dir, string version)
         {
             // Does not hide an earlier message, because it shows its own warning straight after.
-            ui.SetFolder(dir, version != null ? Texts.RemoveStatus(version) : "Программы здесь нет — уберу то, что от неё осталось", false);
+            ui.SetFolder(dir, version != null ? Texts.RemoveStatus(version) : Texts.GoneStatus, false);
             ui.El<UIElement>("Options").Visibility = Visibility.Collapsed;
             // Removal is always enabled, even when no program is found, so leftover traces can
             // still be cleared.
             ui.SetButtons("Удалить ValvaVex", true, null);
-            ui.ShowMessage(false, "Удаление уберёт программу, её ярлыки, автозапуск и загрузки.",
-                "Моды, фиксы, трейнеры и русификаторы останутся в играх.");
+            ui.ShowMessage(false, Texts.RemoveTitle, Texts.StaysInGames);
         }
 
         void Browse()
@@ -318,8 +315,7 @@ namespace ValvaVexSetup
             // A short pause after the last tick, skipped when motion is off.
             await Task.Delay(Motion.Enabled ? 300 : 0);
             ui.EnterDone("Готово",
-                         launch ? "ValvaVex установлен и сейчас откроется: найдёт ваши игры и покажет, что для них есть."
-                                : "ValvaVex установлен. Откройте его — он найдёт ваши игры и покажет, что для них есть.",
+                         launch ? Texts.DoneLaunch : Texts.DoneNoLaunch,
                          "Открыть ValvaVex");
 
             if (!launch) return;                // «Готово» уже на экране; закроешь раньше — запустится всё равно
@@ -349,7 +345,7 @@ namespace ValvaVexSetup
             if (!removeArmed)                       // первый клик предупреждает, второй удаляет
             {
                 removeArmed = true;
-                ui.ShowMessage(false, "Удаление уберёт программу, её ярлыки, автозапуск и загрузки.", "Моды, фиксы, трейнеры и русификаторы останутся в играх. Чтобы удалить, нажмите «Удалить ValvaVex» ещё раз.");
+                ui.ShowMessage(false, Texts.RemoveTitle, Texts.RemoveAgain);
                 return;
             }
             // Reached on the second click, or on the first click after a failed removal.
@@ -391,8 +387,8 @@ namespace ValvaVexSetup
             if (!ok) return;
             await Task.Delay(Motion.Enabled ? 300 : 0);
             opensApp = false;
-            ui.EnterDone("ValvaVex удалён",
-                         "Программа, её ярлыки, автозапуск и загрузки убраны. Моды, фиксы, трейнеры и русификаторы остались в играх."
+            ui.EnterDone(Texts.RemovedTitle,
+                         Texts.RemovedText
                          + (left != null ? " Часть загрузок Windows не дала удалить — их можно стереть вручную: " + left + "." : ""),
                          "Закрыть");
         }
