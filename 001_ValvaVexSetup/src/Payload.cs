@@ -18,7 +18,7 @@ internal static class Payload
     /// <summary>
     /// The position here pairs each name with Sums at the same index, and FilesIn keeps this order.
     /// </summary>
-    public static readonly string[] Names = ["ValvaVex.dll", "ValvaVex.runtimeconfig.json", "ValvaVex.exe"];
+    public static readonly string[] Names = [Brand.AppDllName, Brand.AppConfigName, Brand.AppExeName];
 
     /// <summary>
     /// <c>tools/build.ps1</c> их и вписывает, сразу после публикации.
@@ -35,9 +35,9 @@ internal static class Payload
     internal static string? DirOverride;
 
     /// <summary>папка рядом с установщиком, из которой ставят и которую сверяют с ним</summary>
-    public static string Dir => DirOverride ?? Path.Combine(AppContext.BaseDirectory, "ValvaVex_files");
+    public static string Dir => DirOverride ?? Path.Combine(AppContext.BaseDirectory, Brand.FilesFolder);
 
-    public static string AppFile => Path.Combine(Dir, "ValvaVex.exe");
+    public static string AppFile => Path.Combine(Dir, Brand.AppExeName);
 
     public static string[] AppFiles => FilesIn(Dir);
 

@@ -70,8 +70,8 @@ internal static class Places
     /// <summary>
     /// Both shortcuts use the same file name and differ only by folder.
     /// </summary>
-    public static string DesktopLink => Path.Combine(Desktop, "ValvaVex.lnk");
-    public static string StartLink => Path.Combine(StartMenu, "ValvaVex.lnk");
+    public static string DesktopLink => Path.Combine(Desktop, Brand.ShortcutName);
+    public static string StartLink => Path.Combine(StartMenu, Brand.ShortcutName);
 
     /// <summary>
     /// <see cref="Environment.ProcessPath"/>, не <c>argv[0]</c>: его запускают без пути,

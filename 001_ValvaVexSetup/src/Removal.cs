@@ -69,8 +69,8 @@ internal static class Removal
         {
             // Places.Key maps each path; the same mapping is used for every key here and in
             // Verify.
-            using var run = Registry.CurrentUser.OpenSubKey(Places.Key("Software\\Microsoft\\Windows\\CurrentVersion\\Run"), writable: true);
-            run?.DeleteValue("ValvaVex", throwOnMissingValue: false);
+            using var run = Registry.CurrentUser.OpenSubKey(Places.Key(Places.RunKey), writable: true);
+            run?.DeleteValue(Brand.Name, throwOnMissingValue: false);
         }
         catch
         {
@@ -78,9 +78,9 @@ internal static class Removal
         }
         foreach (string key in new[]
                  {
-                     "Software\\Classes\\valvavex",
-                     "Software\\Classes\\AppUserModelId\\brivelor.ValvaVex",
-                     "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ValvaVex"
+                     Places.LinkKey,
+                     Places.AumidKey,
+                     Places.UninstallKey
                  })
         {
             // Recursive delete also takes the child keys a value delete could
@@ -179,9 +179,9 @@ internal static class Removal
         // The uninstall key counts whenever it exists; the app key counts only when it still has
         // values, since a kept Works subkey is expected.
         bool traces;
-        using (var uninstall = Registry.CurrentUser.OpenSubKey(Places.Key("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ValvaVex")))
+        using (var uninstall = Registry.CurrentUser.OpenSubKey(Places.Key(Places.UninstallKey)))
             traces = uninstall is not null;
-        using (var app = Registry.CurrentUser.OpenSubKey(Places.Key("Software\\ValvaVex")))
+        using (var app = Registry.CurrentUser.OpenSubKey(Places.Key(Places.AppKey)))
             traces |= app is not null && app.ValueCount > 0;
         if (traces)
             throw new PlayerFacingException("Windows не дала убрать записи ValvaVex.",
@@ -195,7 +195,7 @@ internal static class Removal
     /// </remarks>
     private static void ClearAppKey()
     {
-        string keyPath = Places.Key("Software\\ValvaVex");
+        string keyPath = Places.Key(Places.AppKey);
         try
         {
             using (var key = Registry.CurrentUser.OpenSubKey(keyPath, writable: true))
