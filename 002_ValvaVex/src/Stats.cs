@@ -252,7 +252,7 @@ public static class Stats
     static string Body(List<(long, string)>? games, Pending snap) =>
         JsonSerializer.Serialize(new
         {
-            v = "1.0.12",
+            v = App.Version,
             games = games?.Select(g => new object[] { g.Item1, g.Item2 }).ToList(),
             searches = snap.Searches.Select(kv => { var a = kv.Key.Split('\n'); return new object[] { a[0], a[1] == "1" ? 1 : 0, Math.Min(20, kv.Value) }; }).ToList(),
             actions = snap.Actions.Select(kv => { var a = kv.Key.Split('\n'); return new object[] { a[0], a[1], Math.Min(20, kv.Value) }; }).ToList()
