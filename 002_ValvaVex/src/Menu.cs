@@ -64,13 +64,13 @@ public static class Menu
         // card's text.
         grid.Children.Add(new Border
         {
-            Background = Ui.B("#1B2226"),
+            Background = Ui.R("Card"),
             CornerRadius = new CornerRadius(8),
             Effect = new DropShadowEffect { Color = Colors.Black, Opacity = .95, BlurRadius = 45, ShadowDepth = 12, Direction = 270 },
         });
         var card = new Border
         {
-            Background = Ui.B("#1B2226"), BorderBrush = Ui.B("#2A3338"), BorderThickness = Ui.Hair,
+            Background = Ui.R("Card"), BorderBrush = Ui.LineB, BorderThickness = Ui.Hair,
             CornerRadius = new CornerRadius(8), Child = panel,
         };
         RenderOptions.SetClearTypeHint(card, ClearTypeHint.Enabled);

@@ -93,7 +93,7 @@ public sealed class Tray : IDisposable
         const double flyW = 232;
         var panel = new Border
         {
-            Width = flyW, Background = Ui.B("#1B2226"), BorderBrush = Ui.B("#2A3338"),
+            Width = flyW, Background = Ui.R("Card"), BorderBrush = Ui.LineB,
             BorderThickness = Ui.Hair, CornerRadius = new CornerRadius(8), Child = stack
         };
         RenderOptions.SetClearTypeHint(panel, ClearTypeHint.Enabled);
@@ -105,7 +105,7 @@ public sealed class Tray : IDisposable
         // margins leave room for the blur, most of it below because the shadow points down.
         layout.Children.Add(new Border
         {
-            Width = flyW, Background = Ui.B("#1B2226"), CornerRadius = new CornerRadius(8),
+            Width = flyW, Background = Ui.R("Card"), CornerRadius = new CornerRadius(8),
             Effect = new System.Windows.Media.Effects.DropShadowEffect
             {
                 Color = Colors.Black, Opacity = 0.95, BlurRadius = 45, ShadowDepth = 12, Direction = 270

@@ -271,7 +271,7 @@ public static class Viewer
     {
         var brd = new FrameworkElementFactory(typeof(Border));
         brd.SetValue(Border.CornerRadiusProperty, new CornerRadius(20));
-        brd.SetValue(Border.BorderBrushProperty, Ui.B("#2A3338"));
+        brd.SetValue(Border.BorderBrushProperty, Ui.LineB);
         brd.SetValue(Border.BorderThicknessProperty, Ui.Hair);
         brd.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
         var cp = new FrameworkElementFactory(typeof(ContentPresenter));
