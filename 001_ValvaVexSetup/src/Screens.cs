@@ -47,11 +47,10 @@ class Screens
         // underline.
         foreach (var s in SiteLinks)
         {
-            var link = s;
-            s.ToolTip = link.NavigateUri.AbsoluteUri;
-            s.MouseEnter += (o, e) => link.TextDecorations = TextDecorations.Underline;
+            s.ToolTip = s.NavigateUri.AbsoluteUri;
+            s.MouseEnter += (o, e) => s.TextDecorations = TextDecorations.Underline;
             // The link is created without an underline, so leaving the link puts it back to none.
-            s.MouseLeave += (o, e) => link.TextDecorations = null;
+            s.MouseLeave += (o, e) => s.TextDecorations = null;
         }
 
         foreach (var name in new[] { "DesktopOpt", "LaunchOpt" })
@@ -188,7 +187,7 @@ class Screens
         // Drops any running width animation so the bar really restarts at 0 on a new progress run.
         fill.BeginAnimation(FrameworkElement.WidthProperty, null);
         fill.Width = 0;
-        Motion.FillShine((Shape)El<FrameworkElement>("ProgSweep"));
+        Motion.FillShine(El<Shape>("ProgSweep"));
     }
 
     public double TrackWidth()

@@ -628,7 +628,7 @@ namespace ValvaVexSetup
                 {
                     var r = fe == chrome
                         ? new Rect(0, 0, fe.ActualWidth, fe.ActualHeight)
-                        : ((Visual)fe).TransformToAncestor(chrome).TransformBounds(new Rect(0, 0, fe.ActualWidth, fe.ActualHeight));
+                        : fe.TransformToAncestor(chrome).TransformBounds(new Rect(0, 0, fe.ActualWidth, fe.ActualHeight));
                     var row = new Dictionary<string, object>
                     {
                         ["name"] = fe.Name, ["type"] = fe.GetType().Name,

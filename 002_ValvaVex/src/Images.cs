@@ -55,8 +55,7 @@ public static class Images
             var pick = copies.Find(c => c.W >= tw) ?? copies[copies.Count - 1];
             // The first copy is only probed for its header size. Its real pixel size gives the
             // aspect ratio that the needed width is computed from.
-            var src = await Source(pick.Url);
-            var file = src.file; int iw = src.iw, ih = src.ih;
+            var (file, iw, ih) = await Source(pick.Url);
             if (file == null) return null;
             // Ширина, которая НУЖНА: цель в доле от ШИРИНЫ, от размера окна и зума.
             double need = Math.Max((double)tw / iw, (double)th / ih) * z * iw;

@@ -140,7 +140,6 @@ public sealed class ProgressCard
             shell.StepChanged(job);
             return;
         }
-        var w = job.State.Work;
         bool done = job.Step == Step.Done;
 
         title.Text = done ? "Готово — установлена версия " + job.Version

@@ -52,8 +52,7 @@ public sealed class Tray : IDisposable
             using (var fill = new SolidBrush(System.Drawing.Color.FromArgb(53, 184, 180)))
                 g.FillEllipse(fill, 8.5f, 8.5f, 7.5f, 7.5f);
         }
-        IntPtr hIcon = dot.GetHicon();
-        return Icon.FromHandle(hIcon);
+        return Icon.FromHandle(dot.GetHicon());
     }
 
     public void Set(int updates, bool news)

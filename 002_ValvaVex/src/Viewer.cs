@@ -250,16 +250,16 @@ public static class Viewer
     {
         var b = Ui.IconBtn("back", 40, 18, go);
         Ui.Hover(b, Ui.C("#CC141A1D"), Ui.C("#1B2226"), Ui.C("#C7CFD3"), Ui.C("#C7CFD3"));
-        b.Template = null;
         b.Template = ArrowTemplate();
         b.HorizontalAlignment = right ? HorizontalAlignment.Right : HorizontalAlignment.Left;
         b.VerticalAlignment = VerticalAlignment.Center;
         b.Margin = right ? new Thickness(0, 0, 24, 0) : new Thickness(24, 0, 0, 0);
         if (right)
         {
-            b.Content = Ui.Icon("back", 18);
-            ((System.Windows.FrameworkElement)b.Content).RenderTransformOrigin = new Point(0.5, 0.5);
-            ((System.Windows.FrameworkElement)b.Content).RenderTransform = new ScaleTransform(-1, 1);
+            var icon = Ui.Icon("back", 18);
+            b.Content = icon;
+            icon.RenderTransformOrigin = new Point(0.5, 0.5);
+            icon.RenderTransform = new ScaleTransform(-1, 1);
         }
         return b;
     }
