@@ -94,7 +94,7 @@ public static class Reveal
     }
 }
 
-/// <summary>الطفل يُرسم بكامل تصميمه، والارتفاع المعروض يتبع Share — لا شدّ ولا انضغاط.</summary>
+/// <summary>The child is laid out at its full size and the height shown follows Share: nothing is stretched or squeezed.</summary>
 public sealed class Unfold : Decorator
 {
     /// <summary>
