@@ -187,7 +187,7 @@ public static class App
         {
             var w = s.Work;
             if (s.St != Ui.St.Upd || st.Told.TryGetValue("v:" + w.Slug, out var told) && told == w.Version) continue;
-            var game = m.GameOfLine(w);
+            var game = m.GameTitle(w);
             Toasts.Show("«" + w.Title + "» " + w.Version + " — новая версия",
                 (game.Length > 0 ? "Для игры «" + game + "» · " : "") + "у вас " + s.Installed!.Version,
                 "valvavex://open/" + w.Slug, ("Обновить", "valvavex://install/" + w.Slug));

@@ -215,7 +215,7 @@ public sealed class Shell
             return;
         }
         var w = s.Work;
-        var game = M.GameOfLine(w);
+        var game = M.GameTitle(w);
         bool found = M.Found.ContainsKey(w.Game);
         Installer.Jobs.TryGetValue(w.Slug, out var job);
 
@@ -324,7 +324,7 @@ public sealed class Shell
         var text = new StackPanel
         {
             Children = { Ui.T(w.Title, 14, Ui.TextB, bold: true),
-                         Ui.T((withGame ? M.GameOfLine(w) + " · " : "") + s.Line, 12.5, s.St == Ui.St.Upd ? Ui.Bright : Ui.Muted) },
+                         Ui.T((withGame ? M.GameTitle(w) + " · " : "") + s.Line, 12.5, s.St == Ui.St.Upd ? Ui.Bright : Ui.Muted) },
         };
         var row = new Button
         {

@@ -40,7 +40,7 @@ public static class Stats
     /// Loaded once, when the type is first used, and replaced only by Off; every other read or
     /// write goes through Gate.
     /// </summary>
-    static Pending p = Load();
+    static Pending pending = Load();
 
     static Pending Load()
     {
@@ -58,11 +58,11 @@ public static class Stats
         {
             // With both dictionaries empty, after Off or a fully sent batch, the file is removed
             // rather than kept as an empty JSON object.
-            if (p.Searches.Count == 0 && p.Actions.Count == 0) { File.Delete(FilePath); return; }
+            if (pending.Searches.Count == 0 && pending.Actions.Count == 0) { File.Delete(FilePath); return; }
             Directory.CreateDirectory(Paths.Root);
             // The data goes to a side file first and then replaces stats.json with overwrite, so a
             // failed write leaves the previous stats.json whole.
-            File.WriteAllText(FilePath + ".new", JsonSerializer.Serialize(p), Encoding.UTF8);
+            File.WriteAllText(FilePath + ".new", JsonSerializer.Serialize(pending), Encoding.UTF8);
             File.Move(FilePath + ".new", FilePath, true);
         }
         catch { } // запись не удалась, просто будет повторена при следующем действии
@@ -88,7 +88,7 @@ public static class Stats
     {
         if (!Settings.Current.SendStats || !Kinds.Contains(action) || string.IsNullOrEmpty(slug)) return;
         // At most 500 distinct action and slug pairs are kept.
-        lock (Gate) { Add(p.Actions, action + "\n" + slug, 1, 500); Save(); }
+        lock (Gate) { Add(pending.Actions, action + "\n" + slug, 1, 500); Save(); }
     }
 
     /// <summary>
@@ -141,11 +141,11 @@ public static class Stats
                 (q.StartsWith(lastQ, StringComparison.Ordinal) || lastQ.StartsWith(q, StringComparison.Ordinal)))
             {
                 var old = Key(lastQ, lastFound);
-                if (p.Searches.TryGetValue(old, out var c))
-                { if (c <= 1) p.Searches.Remove(old); else p.Searches[old] = c - 1; }
+                if (pending.Searches.TryGetValue(old, out var c))
+                { if (c <= 1) pending.Searches.Remove(old); else pending.Searches[old] = c - 1; }
             }
             // At most 200 distinct phrase and flag pairs are kept.
-            Add(p.Searches, Key(q, wasFound), 1, 200);
+            Add(pending.Searches, Key(q, wasFound), 1, 200);
             Save();
         }
         lastQ = q; lastFound = wasFound; lastAt = now;
@@ -177,20 +177,20 @@ public static class Stats
         pause?.Stop(); typed = ""; lastQ = "";
         // The empty Pending makes Save delete stats.json. lastQ is cleared so the next phrase is
         // not merged with one from before.
-        lock (Gate) { p = new Pending(); Save(); }
+        lock (Gate) { pending = new Pending(); Save(); }
     }
 
     // Сколько ещё не отправленных нажатий по этой позиции и поисков по этой фразе.
     public static int Count(string action, string slug)
     {
         // Builds the key exactly as Act does, with no cleaning of slug.
-        lock (Gate) return p.Actions.TryGetValue(action + "\n" + slug, out var n) ? n : 0;
+        lock (Gate) return pending.Actions.TryGetValue(action + "\n" + slug, out var n) ? n : 0;
     }
 
     public static int Searched(string q, bool found)
     {
         // Cleans the phrase as CommitTyped does, so raw box text matches the stored key.
-        lock (Gate) return p.Searches.TryGetValue(Key(Clean(q), found), out var n) ? n : 0;
+        lock (Gate) return pending.Searches.TryGetValue(Key(Clean(q), found), out var n) ? n : 0;
     }
 
     static volatile bool sending;                                   // чтобы два опроса не стали слать одно и то же дважды
@@ -209,7 +209,7 @@ public static class Stats
         // The copy lets the request run without holding Gate, and changes made meanwhile by Act or
         // CommitTyped do not touch what is being sent.
         lock (Gate) snap = new Pending
-        { Searches = new(p.Searches), Actions = new(p.Actions) };
+        { Searches = new(pending.Searches), Actions = new(pending.Actions) };
         // Returns when there are no counters and no games list is due.
         if (!games && snap.Searches.Count == 0 && snap.Actions.Count == 0) return;
         // без списка игр — не чаще раза в час
@@ -223,12 +223,12 @@ public static class Stats
 
             using var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
             using var r = await Site.Http.PostAsync(st.Site.TrimEnd('/') + "/api/app/report", content);
-            // The counters stay in p, and the copy is dropped.
+            // The counters stay in pending, and the copy is dropped.
             if (!r.IsSuccessStatusCode) return;   // не ушло — попробует в другой раз, отправленное не теряем
             lock (Gate)
             {
-                Take(p.Searches, snap.Searches);
-                Take(p.Actions, snap.Actions);
+                Take(pending.Searches, snap.Searches);
+                Take(pending.Actions, snap.Actions);
                 Save();
             }
             lastSent = DateTime.Now;
@@ -264,7 +264,7 @@ public static class Stats
     public static string PendingBody(List<(long, string)>? games)
     {
         Pending snap;
-        lock (Gate) snap = new Pending { Searches = new(p.Searches), Actions = new(p.Actions) };
+        lock (Gate) snap = new Pending { Searches = new(pending.Searches), Actions = new(pending.Actions) };
         return Body(games, snap);
     }
 

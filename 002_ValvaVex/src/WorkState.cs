@@ -109,7 +109,7 @@ public sealed class Model
     public bool Checking(GameInfo g) => WorksOf(g).Any(s => s.St == Ui.St.Check);
     public int AllUpdates => MyGames.Sum(Updates);
 
-    public string GameOfLine(WorkInfo w) => Catalog.GameOf(w)?.Title ?? "";
+    public string GameTitle(WorkInfo w) => Catalog.GameOf(w)?.Title ?? "";
 }
 
 /// Заказ на работу.

@@ -42,7 +42,7 @@ public class AppDataTests
             Assert.Equal("Вышла 2.0 · у вас 1.5", m.States["upd"].Line);
             Assert.Equal(Ui.St.None, m.States["far"].St);
             Assert.Equal(1, m.AllUpdates);
-            Assert.Equal("Игра", m.GameOfLine(c.Works[0]));
+            Assert.Equal("Игра", m.GameTitle(c.Works[0]));
         }
         finally { Model.Fake = null; }
     }
