@@ -1,8 +1,8 @@
 #!/usr/bin/env pwsh
 # Собирает выпуск ValvaVex (PowerShell 7, из любой папки):
-#   1. публикует приложение 002_ValvaVex (win-x64, зависит от .NET, Release);
+#   1. публикует приложение ValvaVex (win-x64, зависит от .NET, Release);
 #   2. вписывает SHA-256 его трёх файлов в Payload.cs (Sums, в порядке Payload.Names) и в SetupInfo;
-#   3. публикует установщик 001_ValvaVexSetup так же;
+#   3. публикует установщик ValvaVexSetup так же;
 #   4. раскладывает папку выпуска: ValvaVex_Setup_v<версия>_by_<издатель>.exe, ValvaVexSetup.dll,
 #      ValvaVexSetup.runtimeconfig.json и ValvaVex_files с тремя файлами приложения — и пакует её в zip.
 # Суммы в исходниках после этого принадлежат этому выпуску.
@@ -10,15 +10,15 @@ param([string]$Out = "release")
 $ErrorActionPreference = "Stop"
 Set-Location (Split-Path -Parent $PSScriptRoot)
 
-$setupSrc = "001_ValvaVexSetup/src/ValvaVexSetup.cs"
-$payloadSrc = "001_ValvaVexSetup/src/Payload.cs"
+$setupSrc = "ValvaVexSetup/src/ValvaVexSetup.cs"
+$payloadSrc = "ValvaVexSetup/src/Payload.cs"
 $brand = Get-Content $setupSrc -Raw
 $version = [regex]::Match($brand, 'const string Version = "([^"]+)"').Groups[1].Value
 $publisher = [regex]::Match($brand, 'const string Publisher = "([^"]+)"').Groups[1].Value
 $publish = Join-Path $Out "publish"
 if (Test-Path $Out) { Remove-Item $Out -Recurse -Force }
 
-dotnet publish 002_ValvaVex/ValvaVex.csproj -c Release -r win-x64 --self-contained false -o "$publish/app"
+dotnet publish ValvaVex/ValvaVex.csproj -c Release -r win-x64 --self-contained false -o "$publish/app"
 if ($LASTEXITCODE) { throw "ValvaVex не опубликован" }
 
 $names = "ValvaVex.dll", "ValvaVex.runtimeconfig.json", "ValvaVex.exe"
@@ -32,7 +32,7 @@ foreach ($pair in @(("AppDllSha256", $sums[0]), ("AppConfigSha256", $sums[1]), (
 }
 Set-Content $setupSrc $brand -NoNewline
 
-dotnet publish 001_ValvaVexSetup/ValvaVexSetup.csproj -c Release -r win-x64 --self-contained false -o "$publish/setup"
+dotnet publish ValvaVexSetup/ValvaVexSetup.csproj -c Release -r win-x64 --self-contained false -o "$publish/setup"
 if ($LASTEXITCODE) { throw "установщик не опубликован" }
 
 $release = Join-Path $Out "ValvaVex_v$version"
